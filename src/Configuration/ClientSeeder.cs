@@ -109,7 +109,7 @@ public class ClientSeeder : IHostedService
 						OpenIddictConstants.Permissions.Endpoints.Token,
 						OpenIddictConstants.Permissions.Endpoints.Revocation,
 						OpenIddictConstants.Permissions.Endpoints.Introspection,
-						OpenIddictConstants.Permissions.Endpoints.Logout,
+						OpenIddictConstants.Permissions.Endpoints.EndSession,
 
 						OpenIddictConstants.Permissions.GrantTypes.Password,
 						OpenIddictConstants.Permissions.GrantTypes.RefreshToken,

@@ -1,7 +1,5 @@
 using EvreNia.Core.EntityFramework;
 using EvreNia.Core.Helpers;
-using EvreNia.Core.Security.Cryptography;
-using EvreNia.Core.Security.Cryptography.X509Certificates;
 using EvreNia.OpenIddict.Web.Configuration.Models;
 using Microsoft.Extensions.DependencyInjection;
 

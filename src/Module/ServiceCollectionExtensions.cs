@@ -1,7 +1,6 @@
 using EvreNia.Core.Database;
 using EvreNia.Core.EntityFramework;
 using EvreNia.Core.Helpers;
-using EvreNia.Core.Misc.Extensions;
 using EvreNia.Core.Security.Authentication;
 using EvreNia.OpenIddict.Web.Authorization;
 using EvreNia.OpenIddict.Web.Configuration;
@@ -81,7 +80,7 @@ public static class ServiceCollectionExtensions
         // Policies are resolved against the validation scheme, so requests are authorized from
         // tokens checked by the validation handler.
         services.AddSingleton<IAuthorizationPolicyProvider>(_ =>
-            new AuthorizationPolicyProvider(OpenIddictValidationAspNetCoreConstants.Schemes.Validation));
+            new AuthorizationPolicyProvider(OpenIddictValidationAspNetCoreDefaults.AuthenticationScheme));
 
         services.AddDbContext<OpenIddictDbContext>(
             (serviceProvider, options) =>
@@ -115,7 +114,7 @@ public static class ServiceCollectionExtensions
                     .SetAccessTokenLifetime(TimeSpan.FromSeconds(openIddictSettings.AccessTokenLifetimeSeconds))
                     .SetTokenEndpointUris("connect/token")
                     .SetRevocationEndpointUris("connect/revocation")
-                    .SetLogoutEndpointUris("connect/logout")
+                    .SetEndSessionEndpointUris("connect/logout")
                     .DisableRollingRefreshTokens()
                     .DisableAccessTokenEncryption();
 
@@ -133,7 +132,7 @@ public static class ServiceCollectionExtensions
                            .AddDevelopmentSigningCertificate()
                            .UseAspNetCore()
                            .EnableTokenEndpointPassthrough()
-                           .EnableLogoutEndpointPassthrough()
+                           .EnableEndSessionEndpointPassthrough()
                            .DisableTransportSecurityRequirement();
                     return;
                 }
@@ -146,7 +145,7 @@ public static class ServiceCollectionExtensions
                 // before anything is written to disk.
                 if (string.IsNullOrWhiteSpace(certificatePasswordInfo.Password))
                 {
-                    throw new ArgumentException("certificatePassword", "The certificatePassword.Password is null or whitespace.");
+                    throw new ArgumentException("The certificatePassword.Password is null or whitespace.", "certificatePassword");
                 }
 
                 // Each certificate is loaded from its own file, or recreated if missing,
@@ -168,7 +167,7 @@ public static class ServiceCollectionExtensions
                        .AddEncryptionCertificate(encryptionCertificate)
                        .UseAspNetCore()
                        .EnableTokenEndpointPassthrough()
-                       .EnableLogoutEndpointPassthrough();
+                       .EnableEndSessionEndpointPassthrough();
 
             })
 

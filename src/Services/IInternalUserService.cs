@@ -15,7 +15,7 @@ public interface IInternalUserService
 	/// <param name="userName"></param>
 	/// <param name="password"></param>
 	/// <returns></returns>
-	Task<(ApplicationUser? user, string errorReason)> LoginUserAsync( string userName, string password );
+	Task<(ApplicationUser? User, string? Error)> LoginUserAsync( string userName, string password );
 
 
 	/// <summary>

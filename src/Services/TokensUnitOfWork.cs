@@ -1,5 +1,4 @@
 using EvreNia.Core.Security.Authentication;
-using EvreNia.OpenIddict.Web.Data;
 using AutoMapper;
 using OpenIddict.Abstractions;
 using OpenIddict.Core;

@@ -1,6 +1,7 @@
 using EvreNia.Core.EntityFramework;
 using EvreNia.Core.Web.ApplicationStartup.Models;
 using EvreNia.OpenIddict.Web.Configuration.Validators;
+using FluentValidation;
 using Microsoft.Extensions.Configuration;
 using OpenIddict.Abstractions;
 
@@ -203,9 +204,8 @@ public record OpenIddictSettings
 		configSection.Bind( settings );
 
 		var validator = new OpenIddictSettingsValidator();
-		// The result of Validate is discarded. Failures are neither thrown nor returned, and the
-		// settings come back as they are.
-		validator.Validate( settings );
+		// A failed rule throws a ValidationException that lists the failures' messages.
+		validator.ValidateAndThrow( settings );
 
 		return settings;
 	}

@@ -1,0 +1,9 @@
+// Stand-in for the maker's EvreNia.Core.Security library.
+namespace EvreNia.Core.Security.Authentication;
+
+public enum TokenTypeEnum
+{
+    RefreshToken,
+    AccessToken,
+    IdToken,
+}
