@@ -91,8 +91,7 @@ public class ClientSeeder : IHostedService
 	private List<OpenIddictApplicationDescriptor> CreateAppDescriptorsFromClients()
 	{
 		// Duplicate client ids are dropped by their trimmed value, ignoring case, and the first
-		// entry wins. ClientId still keeps the untrimmed id, so " web " and "web" collapse to one
-		// client whose id is " web ".
+		// entry wins, so " web " and "WEB" collapse to one client whose id is "web".
 		return _oidSettings.Clients.DistinctBy( c => c.Id.Trim(), StringComparer.InvariantCultureIgnoreCase ).Select( client =>
 		{
 			// Convert scopes to OpenIddict permissions
@@ -102,7 +101,7 @@ public class ClientSeeder : IHostedService
 			// standard-scope permissions. Only the scope permissions differ between clients.
 			var appDesc = new OpenIddictApplicationDescriptor()
 			{
-				ClientId = client.Id,
+				ClientId = client.Id.Trim(),
 				ClientType = OpenIddictConstants.ClientTypes.Public,
 				Permissions =
 					{
