@@ -27,11 +27,11 @@ public class LdapService : ILdapService
     }
 
     /// <summary>
-    /// ADUnavailable when no directory is configured, otherwise Success or WrongCredentials.
+    /// ADUnavailable when no directory account with a password is configured, otherwise Success or WrongCredentials.
     /// </summary>
     public LdapLoginError LogInUser(string userName, string password)
     {
-        if (!_accounts.Exists())
+        if (!_accounts.GetChildren().Any(account => !string.IsNullOrEmpty(account.Value)))
         {
             return LdapLoginError.ADUnavailable;
         }
