@@ -130,8 +130,8 @@ namespace EvreNia.OpenIddict.Web.Services
         }
 
         /// <summary>
-        /// Revokes every valid token of the user regardless of type; this method writes no logout
-        /// audit entry.
+        /// Revokes every valid token of the user regardless of type, then writes the logout audit
+        /// entry.
         /// </summary>
         public async Task LogoutUser(string userId)
         {
@@ -141,6 +141,7 @@ namespace EvreNia.OpenIddict.Web.Services
             }
 
             await _tokenManager.RevokeUserTokens(userId);
+            LogLogout((await _accountManager.GetUserByIdAsync(userId))?.UserName ?? userId, userId);
         }
 
         private async Task<(ApplicationUser? User, string? Error)> ValidateUser(ApplicationUser user, string userName, string password)
