@@ -1,0 +1,46 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace EvreNia.OpenIddict.Web.Tests;
+
+public class ProductionStartTests
+{
+	[Fact]
+	public async Task Production_start_writes_the_certificates_once_and_reuses_them()
+	{
+		var folder = Directory.CreateTempSubdirectory( "security-production-" ).FullName;
+		Directory.CreateDirectory( Path.Combine( folder, "roots" ) );
+		using var rsa = RSA.Create( 2048 );
+		var request = new CertificateRequest( "CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1 );
+		var names = new SubjectAlternativeNameBuilder();
+		names.AddDnsName( "localhost" );
+		request.CertificateExtensions.Add( names.Build() );
+		using var httpsCertificate = request.CreateSelfSigned( DateTimeOffset.UtcNow.AddDays( -1 ), DateTimeOffset.UtcNow.AddDays( 30 ) );
+		File.WriteAllBytes( Path.Combine( folder, "https.pfx" ), httpsCertificate.Export( X509ContentType.Pfx, "Https-Pass1" ) );
+		File.WriteAllBytes( Path.Combine( folder, "roots", "https.crt" ), httpsCertificate.Export( X509ContentType.Cert ) );
+		var settings = new Dictionary<string, string?>
+		{
+			["Kestrel:Certificates:Default:Path"] = Path.Combine( folder, "https.pfx" ),
+			["Kestrel:Certificates:Default:Password"] = "Https-Pass1",
+			["APP_DATA_PATH"] = folder,
+			["Certificates:RootCertificatesPath"] = Path.Combine( folder, "roots" ),
+		};
+		string[] Thumbprints() => new[] { "openIdDict-signing.pfx", "openIdDict-encryption.pfx" }.Select( file =>
+			X509CertificateLoader.LoadPkcs12FromFile( Path.Combine( folder, "OpenIdDict", file ), "Security-Pass1" ).Thumbprint ).ToArray();
+
+		string[] first;
+		using ( var host = new ExampleHost( settings, "Production", "https" ) )
+		{
+			first = Thumbprints();
+			var accessToken = ( await host.PasswordGrantAsync( "alice", "Alice-Pass1" ) ).Body.GetProperty( "access_token" ).GetString();
+			Assert.Equal( HttpStatusCode.OK, ( await host.PostAsync( "connect/logout", new(), accessToken ) ).Status );
+		}
+
+		using ( new ExampleHost( settings, "Production", "https" ) )
+		{
+			Assert.Equal( first, Thumbprints() );
+		}
+		Directory.Delete( folder, true );
+	}
+}
