@@ -218,7 +218,8 @@ public static class ServiceCollectionExtensions
 
     /// <summary>
     /// Outside development, builds the server chain against the .crt files in
-    /// Certificates:RootCertificatesPath and logs every chain element when the build fails.
+    /// Certificates:RootCertificatesPath and logs every chain element when the build fails; a
+    /// certificate issued for another host is refused whatever its chain.
     /// </summary>
     private static bool ValidateCertificate(
         HttpRequestMessage httpRequest,
@@ -285,7 +286,7 @@ public static class ServiceCollectionExtensions
             Log.Error(stringBuilder.ToString());
         }
 
-        return isCertificateValid;
+        return isCertificateValid && !sslPolicyErrors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch);
     }
 
     /// <summary>
