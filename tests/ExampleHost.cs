@@ -3,7 +3,9 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using EvreNia.Core.AuditLogging;
+using EvreNia.Core.Entities;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -55,6 +57,12 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
 		using var response = await Http.SendAsync( request );
 		var body = await response.Content.ReadAsStringAsync();
 		return (response.StatusCode, body.Length == 0 ? default : JsonDocument.Parse( body ).RootElement.Clone());
+	}
+
+	public async Task<string> UserId( string userName )
+	{
+		using var scope = Services.CreateScope();
+		return ( await scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>().FindByNameAsync( userName ) )!.Id;
 	}
 
 	public Task<(HttpStatusCode Status, JsonElement Body)> PasswordGrantAsync( string userName, string password ) =>

@@ -1,8 +1,6 @@
 using System.Net;
-using EvreNia.Core.Entities;
 using EvreNia.Core.Security.Authentication;
 using EvreNia.OpenIddict.Web.DbContext;
-using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,12 +10,6 @@ namespace EvreNia.OpenIddict.Web.Tests;
 
 public class RevocationTests
 {
-	private static async Task<string> UserId( ExampleHost host, string userName )
-	{
-		using var scope = host.Services.CreateScope();
-		return ( await scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>().FindByNameAsync( userName ) )!.Id;
-	}
-
 	private static async Task<List<string?>> TokenStatuses( ExampleHost host, string subject )
 	{
 		using var scope = host.Services.CreateScope();
@@ -40,8 +32,8 @@ public class RevocationTests
 	public async Task Logout_revokes_the_users_tokens_and_tells_its_connections()
 	{
 		using var host = new ExampleHost();
-		var aliceId = await UserId( host, "alice" );
-		var bobId = await UserId( host, "bob" );
+		var aliceId = await host.UserId( "alice" );
+		var bobId = await host.UserId( "bob" );
 		var aliceToken = ( await host.PasswordGrantAsync( "alice", "Alice-Pass1" ) ).Body.GetProperty( "access_token" ).GetString()!;
 		await host.PasswordGrantAsync( "alice", "Alice-Pass1" );
 		var bobToken = ( await host.PasswordGrantAsync( "bob", "Bob-Pass1" ) ).Body.GetProperty( "access_token" ).GetString()!;
@@ -83,7 +75,7 @@ public class RevocationTests
 	public async Task Token_administration_lists_removes_and_revokes()
 	{
 		using var host = new ExampleHost();
-		var bobId = await UserId( host, "bob" );
+		var bobId = await host.UserId( "bob" );
 		using var scope = host.Services.CreateScope();
 		var tokens = scope.ServiceProvider.GetRequiredService<OpenIddictDbContext>().Set<OpenIddictEntityFrameworkCoreToken>();
 		await tokens.Where( t => t.Subject == bobId ).ExecuteDeleteAsync();

@@ -14,7 +14,7 @@ public class TokenTests
 	public async Task Password_grant_issues_tokens_for_a_local_user()
 	{
 		using var host = new ExampleHost();
-		var userId = ( await host.Services.CreateScope().ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>().FindByNameAsync( "alice" ) )!.Id;
+		var userId = await host.UserId( "alice" );
 
 		var (status, body) = await host.PasswordGrantAsync( "alice", "Alice-Pass1" );
 
