@@ -2,6 +2,7 @@ using EvreNia.Core.Entities;
 using EvreNia.Core.Web.Account;
 using EvreNia.Core.Security.Authentication;
 using EvreNia.Ldap;
+using EvreNia.OpenIddict.Web.Helpers;
 using EvreNia.OpenIddict.Web.Configuration.Models;
 using Microsoft.AspNetCore.Identity;
 using OpenIddict.Abstractions;
@@ -56,15 +57,15 @@ namespace EvreNia.OpenIddict.Web.Services
             // and the user name stands in for the subject id.
             if (user == null)
             {
-                LogLoginFailure(userName, userName, "InvalidCredentials");
-                return (null, "InvalidCredentials");
+                LogLoginFailure(userName, userName, AuthLogConstants.INVALID_CREDENTIALS);
+                return (null, AuthLogConstants.INVALID_CREDENTIALS);
             }
 
             // Disabled accounts are rejected before any password or directory check runs.
             if (!user.IsEnabled)
             {
-                LogLoginFailure(userName, userName, "InactiveUser");
-                return (null, "InactiveUser");
+                LogLoginFailure(userName, userName, AuthLogConstants.INACTIVE_USER);
+                return (null, AuthLogConstants.INACTIVE_USER);
             }
 
             return await ValidateUser(user, userName, password);
@@ -165,8 +166,8 @@ namespace EvreNia.OpenIddict.Web.Services
             // the settings.
             if (!_openIddictSettings.UseAdAuthentication)
             {
-                LogLoginFailure(userName, subjectId, "ADNotEnabled");
-                return (false, "ADNotEnabled");
+                LogLoginFailure(userName, subjectId, AuthLogConstants.AD_NOT_ENABLED);
+                return (false, AuthLogConstants.AD_NOT_ENABLED);
             }
 
             var ldapLoginResult = _ldapService.LogInUser(userName, password);
@@ -177,18 +178,18 @@ namespace EvreNia.OpenIddict.Web.Services
                     LogLoginSuccess(userName, subjectId);
                     return (true, null);
                 case LdapService.LdapLoginError.ADUnavailable:
-                    LogLoginFailure(userName, subjectId, "ADUnavailable");
-                    return (false, "ADUnavailable");
+                    LogLoginFailure(userName, subjectId, AuthLogConstants.AD_UNAVAILABLE);
+                    return (false, AuthLogConstants.AD_UNAVAILABLE);
                 case LdapService.LdapLoginError.WrongCredentials:
-                    LogLoginFailure(userName, subjectId, "InvalidCredentials");
-                    return (false, "InvalidCredentials");
+                    LogLoginFailure(userName, subjectId, AuthLogConstants.INVALID_CREDENTIALS);
+                    return (false, AuthLogConstants.INVALID_CREDENTIALS);
                 case LdapService.LdapLoginError.ADLockedOutUser:
-                    LogLoginFailure(userName, subjectId, "ADLockedOutUser");
-                    return (false, "ADLockedOutUser");
+                    LogLoginFailure(userName, subjectId, AuthLogConstants.AD_LOCKED_OUT);
+                    return (false, AuthLogConstants.AD_LOCKED_OUT);
                 // Any result not handled above is reported as "ADUnknownError".
                 default:
-                    LogLoginFailure(userName, subjectId, "ADUnknownError");
-                    return (false, "ADUnknownError");
+                    LogLoginFailure(userName, subjectId, AuthLogConstants.AD_UNEXPECTED_ERROR);
+                    return (false, AuthLogConstants.AD_UNEXPECTED_ERROR);
             }
 
         }
@@ -207,17 +208,17 @@ namespace EvreNia.OpenIddict.Web.Services
             }
             else if (passwordResult?.IsLockedOut == true)
             {
-                LogLoginFailure(userName, user.Id, "AppLockedOutUser");
-                return (false, "AppLockedOutUser");
+                LogLoginFailure(userName, user.Id, AuthLogConstants.APP_LOCKED_OUT);
+                return (false, AuthLogConstants.APP_LOCKED_OUT);
             }
             else if (passwordResult?.IsNotAllowed == true)
             {
-                LogLoginFailure(userName, user.Id, "NotAllowed");
-                return (false, "NotAllowed");
+                LogLoginFailure(userName, user.Id, AuthLogConstants.NOT_ALLOWED);
+                return (false, AuthLogConstants.NOT_ALLOWED);
             }
 
-            LogLoginFailure(userName, user.Id, "InvalidCredentials");
-            return (false, "InvalidCredentials");
+            LogLoginFailure(userName, user.Id, AuthLogConstants.INVALID_CREDENTIALS);
+            return (false, AuthLogConstants.INVALID_CREDENTIALS);
         }
         private void LogLoginFailure(string userName, string? subjectId, string message)
         {
