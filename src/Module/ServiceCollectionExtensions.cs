@@ -57,8 +57,6 @@ public static class ServiceCollectionExtensions
             var httpsCertificatePassword = configuration.GetValue<string>("Kestrel:Certificates:Default:Password");
 
             var httpsCertificate = new X509Certificate2(httpsCertificatePath, httpsCertificatePassword);
-            var httpsCertificateThumbprint = httpsCertificate.Thumbprint;
-            var httpsCertificateSubject = httpsCertificate.SubjectName.Name;
 
             Log.Information($"httpsCertificate info:\n" +
                 $"    httpsCertificate.FriendlyName = {httpsCertificate.FriendlyName}\n" +
@@ -235,7 +233,7 @@ public static class ServiceCollectionExtensions
         var certificateRootPath = configuration.GetValue<string>("Certificates:RootCertificatesPath");
 
         // 2. Enumerate root certificates and add them in chain custom TrustStore (chain.ChainPolicy.CustomTrustStore)
-        var rootCertificatedAdded = false;
+        var rootCertificateAdded = false;
         // Throws if RootCertificatesPath is unset or the directory does not exist; an unreadable
         // file is only logged and skipped.
         Directory.GetFiles(certificateRootPath, "*.crt").ToList().ForEach(file =>
@@ -244,16 +242,16 @@ public static class ServiceCollectionExtensions
             {
                 var rootCertificate = X509Certificate.CreateFromCertFile(file);
                 chain.ChainPolicy.CustomTrustStore.Add(new X509Certificate2(rootCertificate));
-                rootCertificatedAdded = true;
+                rootCertificateAdded = true;
             }
-            catch (Exception _)
+            catch (Exception exception)
             {
-                Log.Error(_, $"AddJwtBearer.BackchannelHttpHandler.ServerCertificateCustomValidationCallback failed to add root certificate from file: {file}");
+                Log.Error(exception, $"AddJwtBearer.BackchannelHttpHandler.ServerCertificateCustomValidationCallback failed to add root certificate from file: {file}");
             }
         });
 
         // 3. Set chain.ChainPolicy.TrustMode to CustomRootTrust
-        if (rootCertificatedAdded)
+        if (rootCertificateAdded)
         {
             // Custom root trust is switched on only if at least one root loaded; with none, the
             // chain is built against the system trust store.
@@ -392,7 +390,7 @@ public static class ServiceCollectionExtensions
 
             return true;
         }
-        catch (Exception e)
+        catch
         {
             Log.Information($"CreateAndGetSelfSignedCertificate {fileName} TryGetCertificate failed");
             certificate = null;
