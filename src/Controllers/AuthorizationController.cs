@@ -52,9 +52,9 @@ public class AuthorizationController : Controller
 		{
 			// OpenIddict has already checked the refresh token. Authenticating against its scheme
 			// gives back the principal stored in that token, so the claims can be rebuilt from it.
-			var cs = ( await HttpContext.AuthenticateAsync( OpenIddictServerAspNetCoreDefaults.AuthenticationScheme ) ).Principal;
+			var refreshTokenPrincipal = ( await HttpContext.AuthenticateAsync( OpenIddictServerAspNetCoreDefaults.AuthenticationScheme ) ).Principal;
 
-			var principal = await _loginService.UpdateUserClaims( request.GrantType, cs );
+			var principal = await _loginService.UpdateUserClaims( request.GrantType, refreshTokenPrincipal );
 			return SignIn( principal, OpenIddictServerAspNetCoreDefaults.AuthenticationScheme );
 		}
 

@@ -19,11 +19,11 @@ public static class OpenIdDictCertificatePasswordBuilder
         var connectionStringBuilder = services.BuildServiceProvider().GetRequiredService<IConnectionStringBuilder>();
 
         // Throws unless exactly one user of type "Default" exists.
-        var dmp = connectionStringParameters.Users.Single(u => u.Type == "Default");
+        var defaultUser = connectionStringParameters.Users.Single(u => u.Type == "Default");
 
         return new OpenIdDictCertificatePassword
         {
-            Password = connectionStringBuilder.GetPassword("Default", dmp.Password)
+            Password = connectionStringBuilder.GetPassword("Default", defaultUser.Password)
         };
     }
 }

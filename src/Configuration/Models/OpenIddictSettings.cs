@@ -167,7 +167,7 @@ public record OpenIddictSettings
 		// client names is never seeded.
 		return GetDistinctScopesFromClients().Select( scope =>
 		{
-			var s = new OpenIddictScopeDescriptor
+			var scopeDescriptor = new OpenIddictScopeDescriptor
 			{
 				Name = scope
 			};
@@ -180,9 +180,9 @@ public record OpenIddictSettings
 				resources = new HashSet<string>() { scope };
 			}
 
-			s.Resources.UnionWith( resources );
+			scopeDescriptor.Resources.UnionWith( resources );
 
-			return s;
+			return scopeDescriptor;
 		} );
 	}
 
