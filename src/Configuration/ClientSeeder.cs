@@ -29,7 +29,7 @@ public class ClientSeeder : IHostedService
 	public async Task StartAsync( CancellationToken cancellationToken )
 	{
 		using var scope = _serviceProvider.CreateScope();
-		var context = scope.ServiceProvider.GetRequiredService<IUserSpecificDbContextFactory<DbContext.OpenIddictDbContext>>().CreateDbContext( EvreNia.Core.EntityFramework.DbContextLifeTime.DbMigrator );
+		var context = scope.ServiceProvider.GetRequiredService<IUserSpecificDbContextFactory<DbContext.OpenIddictDbContext>>().CreateDbContext( DbContextLifeTime.DbMigrator );
 		// The migration has to run before the scope and application managers touch the tables, or
 		// on a fresh database they would query tables that don't exist yet.
 		await context.Database.MigrateAsync( cancellationToken );

@@ -35,7 +35,7 @@ public class OpenIddictDbContextDesignTimeFactory : IDesignTimeDbContextFactory<
         var connectionStringParameters = databaseOptions.ConnectionStrings.FirstOrDefault(cs => cs.ConnectionStringName == connectionStringName) ??
             throw new InvalidOperationException($"ConnectionString with name={connectionStringName} cannot be found.");
         // Migrations connect as the "DbCreator" user, so that user must be listed.
-        if (connectionStringParameters.Users.All(u => u.Type != "DbCreator"))
+        if (connectionStringParameters.Users.All(u => u.Type != DbContextLifeTime.DbMigrator))
         {
             throw new InvalidOperationException($"DbMigrator user in the ConnectionString with name={connectionStringName} cannot be found.");
         }
@@ -44,7 +44,7 @@ public class OpenIddictDbContextDesignTimeFactory : IDesignTimeDbContextFactory<
         var unprotectedPasswordConnectionStringBuilder = new UnprotectedPasswordConnectionStringBuilder();
 
         var optionsBuilder = new DbContextOptionsBuilder<OpenIddictDbContext>();
-        optionsBuilder.SetupDbOptions("DbCreator", unprotectedPasswordConnectionStringBuilder, connectionStringParameters, oiSettings);
+        optionsBuilder.SetupDbOptions(DbContextLifeTime.DbMigrator, unprotectedPasswordConnectionStringBuilder, connectionStringParameters, oiSettings);
         return new OpenIddictDbContext(optionsBuilder.Options);
     }
 
@@ -68,7 +68,7 @@ public class OpenIddictDbContextDesignTimeFactory : IDesignTimeDbContextFactory<
     private static MemoryStream GenerateHostStreamFromString()
     {
         // Supplies a fixed OpenIddict Host for design-time runs only.
-        var hostJson = $"{{\"OpenIddict\": {{ \"Host\": \"http://localhost:57980\"}}}}";
+        var hostJson = "{\"OpenIddict\": { \"Host\": \"http://localhost:57980\"}}";
 
         var ms = new MemoryStream();
         var sw = new StreamWriter(ms);

@@ -250,7 +250,7 @@ namespace EvreNia.OpenIddict.Web.Services
         /// </summary>
         private async Task<ImmutableArray<string>> GetAudResources(ClaimsPrincipal principal)
         {
-            return ImmutableArray.ToImmutableArray<string>(await _scopeManager.ListResourcesAsync(principal.GetScopes()).ToArrayAsync());
+            return (await _scopeManager.ListResourcesAsync(principal.GetScopes()).ToArrayAsync()).ToImmutableArray();
         }
     }
 }

@@ -41,7 +41,7 @@ namespace EvreNia.OpenIddict.Web.Services
         public async Task<List<OpenIddictEntityFrameworkCoreTokenDto>> GetAllTokens(TokenTypeEnum type = TokenTypeEnum.RefreshToken, CancellationToken cancellationToken = default)
         {
             var allTokens = _tokenManager.ListAsync((tokens, _) =>
-                    tokens.Where(t => t.Type == _tokenTypeReference[type] && t.Status == "valid"), (string?)null, cancellationToken);
+                    tokens.Where(t => t.Type == _tokenTypeReference[type] && t.Status == OpenIddictConstants.Statuses.Valid), (string?)null, cancellationToken);
 
             var allTokensList = await allTokens.ToListAsync(cancellationToken);
             return _mapper.Map<List<OpenIddictEntityFrameworkCoreTokenDto>>(allTokensList);
@@ -55,7 +55,7 @@ namespace EvreNia.OpenIddict.Web.Services
         {
             var allTokens = _tokenManager.ListAsync((tokens, _) =>
                 tokens.Where(t => t.Type == _tokenTypeReference[type]
-                    && t.Status == "valid"
+                    && t.Status == OpenIddictConstants.Statuses.Valid
                     && t.ExpirationDate.HasValue
                     && t.ExpirationDate > DateTime.UtcNow), (string?)null, cancellationToken);
 
@@ -104,7 +104,7 @@ namespace EvreNia.OpenIddict.Web.Services
         public async Task RevokeUserTokens(string userId, CancellationToken cancellationToken = default)
         {
             var tokens = _tokenManager.ListAsync((tokens, _) =>
-                tokens.Where(t => t.Subject == userId && t.Status == "valid"), (string?)null, cancellationToken);
+                tokens.Where(t => t.Subject == userId && t.Status == OpenIddictConstants.Statuses.Valid), (string?)null, cancellationToken);
 
             var list = await tokens.ToListAsync(cancellationToken);
 
