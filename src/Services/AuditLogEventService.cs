@@ -1,5 +1,4 @@
 using EvreNia.Core.AuditLogging;
-using EvreNia.OpenIddict.Web.Services;
 
 namespace EvreNia.OpenIddict.Web.Services
 {

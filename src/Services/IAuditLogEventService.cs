@@ -1,5 +1,3 @@
-using EvreNia.OpenIddict.Web.Helpers;
-
 namespace EvreNia.OpenIddict.Web.Services;
 
 /// <summary>
