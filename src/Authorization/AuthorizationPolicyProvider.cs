@@ -55,7 +55,7 @@ public class AuthorizationPolicyProvider : IAuthorizationPolicyProvider
 	}
 
 	/// <summary>
-	/// if not specified we done apply any fallback policy for the request
+	/// if not specified we don't apply any fallback policy for the request
 	/// </summary>
 	/// <returns></returns>
 	public Task<AuthorizationPolicy?> GetFallbackPolicyAsync()
